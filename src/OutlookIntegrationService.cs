@@ -1,6 +1,6 @@
-using Telvenor.Data;
-using Telvenor.Helper;
-using Telvenor.Model.General;
+using Alpata.Data;
+using Alpata.Helper;
+using Alpata.Model.General;
 using Azure.Identity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
@@ -47,7 +47,7 @@ namespace GalbeLor.EmailServiceProviders.Services
             _dbContext = new TSqlContext(dbContext);
             // The main connection string is read synchronously during construction by blocking on
             // the NoSql lookup, with the security suffix from configuration appended.
-            _galbelorDbContext = new TSqlContext(_noSqlService.GetString("DbInfo:0", "main").Result + _configuration["Telvenor.Data:DbSecurity"]);
+            _galbelorDbContext = new TSqlContext(_noSqlService.GetString("DbInfo:0", "main").Result + _configuration["Alpata.Data:DbSecurity"]);
         }
 
 

@@ -1,0 +1,7 @@
+namespace GalbeLor.EmailServiceProviders.Model.Enums
+{
+    public enum GmailParamIdEnum
+    {
+        MainClientParamId = 1
+    }
+}
