@@ -64,11 +64,11 @@ namespace GalbeLor.EmailServiceProviders.Services
                 var events = await request.ExecuteAsync();
                 // Paging is applied only when Rows is positive and the calendar returned more than
                 // 10 items. In that case, events that start before today are dropped and First and
-                // Rows are used as skip and take. Start.DateTime.Value throws for all-day events,
-                // because those carry only Start.Date.
+                // Rows are used as skip and take. An all-day event carries only Start.Date, so it is
+                // paged by that day.
                 if (dto.Rows > 0 && events.Items.Count > 10)
                 {
-                    events.Items = events.Items.Where(x => x.Start.DateTime.Value.Date >= DateTime.Now.Date).Skip((int)dto.First).Take((int)dto.Rows).ToList();
+                    events.Items = events.Items.Where(x => (x.Start.DateTime ?? DateTime.ParseExact(x.Start.Date, "yyyy-MM-dd", CultureInfo.InvariantCulture)).Date >= DateTime.Now.Date).Skip((int)dto.First).Take((int)dto.Rows).ToList();
                 }
                 List<VmCreateMeetAndParticipantsAndSettings> meetMasterEvents = new List<VmCreateMeetAndParticipantsAndSettings>();
                 foreach (var item in events.Items)
@@ -183,9 +183,7 @@ namespace GalbeLor.EmailServiceProviders.Services
 
         public async ValueTask<bool> CreateEvent(CancellationToken cancellationToken, MeetMaster meetMaster, EspUserInformation espUserInformation, TokenInfo tokenInfo, string urlDomain, DateTime startDate, DateTime endDate)
         {
-            // _dbContext is an instance field that is set only here. UpdateEvent writes through it
-            // as well, so UpdateEvent relies on CreateEvent having run earlier on this same
-            // instance.
+            // The meeting row is written to the database of its conference, found by its Guid.
             _dbContext = DbContextHelper.GetContextByConferenceGuid(meetMaster.Guid, _noSqlService, _configuration);
             var gmailConfigs = await _galbelorDbContext.FirstAsync<EspMasterParam>(new { GmailParamId = (int)GmailParamIdEnum.MainClientParamId, ParamTypeId = 2, IsDeleted = 0 });
             espUserInformation.AccessToken = await GetUserAccessToken(espUserInformation, gmailConfigs);
@@ -330,6 +328,7 @@ namespace GalbeLor.EmailServiceProviders.Services
 
         public async ValueTask<bool> UpdateEvent(CancellationToken cancellationToken, MeetMaster meetMaster, EspUserInformation espUserInformation, TokenInfo tokenInfo)
         {
+            _dbContext = DbContextHelper.GetContextByConferenceGuid(meetMaster.Guid, _noSqlService, _configuration);
             var gmailConfigs = await _galbelorDbContext.FirstAsync<EspMasterParam>(new { GmailParamId = (int)GmailParamIdEnum.MainClientParamId, ParamTypeId = 2, IsDeleted = 0 });
             espUserInformation.AccessToken = await GetUserAccessToken(espUserInformation, gmailConfigs);
             var services = new CalendarService(new BaseClientService.Initializer
@@ -394,7 +393,7 @@ namespace GalbeLor.EmailServiceProviders.Services
                 Command = DatabaseCommandHelper.TakeUpdateCommand(meetMaster),
                 Item = meetMaster
             });
-            // This write uses the per-conference _dbContext, which only CreateEvent assigns.
+            // As in CreateEvent, the row is written to its conference's database.
             await _dbContext.ExecuteAsync(sqlExec, false);
             return true;
         }

@@ -45,7 +45,7 @@ CREATE TABLE TblGeneralTimeZone (
 
 CREATE TABLE TblSSOKullanici (
     Id INTEGER PRIMARY KEY AUTOINCREMENT,
-    UserName TEXT,
+    UserName TEXT COLLATE NOCASE,
     Name TEXT,
     SurName TEXT,
     TimeZone TEXT,

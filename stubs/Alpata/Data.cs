@@ -40,6 +40,16 @@ namespace Alpata.Data
     {
         private readonly string _connectionString;
 
+        // SQL Server reads a uniqueidentifier as a Guid; SQLite keeps it as text.
+        static TSqlContext() => SqlMapper.AddTypeHandler(new GuidTextHandler());
+
+        private class GuidTextHandler : SqlMapper.TypeHandler<Guid>
+        {
+            public override Guid Parse(object value) => Guid.Parse(value.ToString()!);
+
+            public override void SetValue(System.Data.IDbDataParameter parameter, Guid value) => parameter.Value = value.ToString();
+        }
+
         public TSqlContext(string connectionString, ConnectionType type = ConnectionType.SqlServer) => _connectionString = connectionString;
 
         public TSqlContext(DbContext context) : this(context.Database.GetConnectionString()!) { }
