@@ -513,9 +513,9 @@ namespace GalbeLor.EmailServiceProviders.Services
 
             var user = await _galbelorDbContext.FirstAsync<SSOKullanici>(new { Id = tokenInfo.UserId, Silindi = 0 });
 
-            // The user's zone row is found by matching its Description to the time zone text
-            // stored on the user.
-            var usersTimeZone = await _galbelorDbContext.FirstAsync<GeneralTimeZone>(new { Description = user.TimeZone });
+            // The user's zone row is found by matching its TzCode to the time zone stored on the
+            // user.
+            var usersTimeZone = await _galbelorDbContext.FirstAsync<GeneralTimeZone>(new { TzCode = user.TimeZone });
             var usersTimeZoneSign = usersTimeZone.Offset[0];
             var usersTimeZoneHours = int.Parse(usersTimeZone.Offset.Substring(1, 2));
             var usersTimeZoneMinutes = int.Parse(usersTimeZone.Offset.Substring(4, 2));
@@ -614,7 +614,7 @@ namespace GalbeLor.EmailServiceProviders.Services
             TimeSpan offset = TimeSpan.FromMinutes(totalMinutes);
 
             var user = await _galbelorDbContext.FirstAsync<SSOKullanici>(new { Id = tokenInfo.UserId, Silindi = 0 });
-            var usersTimeZone = await _galbelorDbContext.FirstAsync<GeneralTimeZone>(new { Description = user.TimeZone });
+            var usersTimeZone = await _galbelorDbContext.FirstAsync<GeneralTimeZone>(new { TzCode = user.TimeZone });
             var usersTimeZoneSign = usersTimeZone.Offset[0];
             var usersTimeZoneHours = int.Parse(usersTimeZone.Offset.Substring(1, 2));
             var usersTimeZoneMinutes = int.Parse(usersTimeZone.Offset.Substring(4, 2));
