@@ -145,10 +145,10 @@ namespace GalbeLor.EmailServiceProviders.Tests
             var link = await Link();
             var veli = _db.Insert(new SSOKullanici { UserName = "veli@example.com", Name = "Veli" });
             var calendar = new CalendarService(new BaseClientService.Initializer()).Events;
-            await calendar.Insert(new Event { Summary = "Holiday", Start = new EventDateTime { Date = "2031-03-01" }, End = new EventDateTime { Date = "2031-03-02" } }, "primary").ExecuteAsync();
+            await calendar.Insert(new Event { Summary = "Holiday", Start = new EventDateTime { Date = "2040-03-01" }, End = new EventDateTime { Date = "2040-03-02" } }, "primary").ExecuteAsync();
             for (var day = 1; day <= 11; day++)
             {
-                var start = new DateTime(2031, 3, day, 9, 0, 0).ToString("yyyy-MM-ddTHH:mm:ss");
+                var start = new DateTime(2040, 3, day, 9, 0, 0).ToString("yyyy-MM-ddTHH:mm:ss");
                 await calendar.Insert(new Event
                 {
                     Summary = $"Standup {day}",
@@ -160,15 +160,15 @@ namespace GalbeLor.EmailServiceProviders.Tests
             }
             var service = NewService();
 
-            var firstPage = await service.GetAllWithFilter(default, new EspGetEventByDateRequestDto { EspUserInformation = link, First = 0, Rows = 5 }, new DateTime(2031, 3, 1), new DateTime(2031, 3, 20));
-            var lastPage = await service.GetAllWithFilter(default, new EspGetEventByDateRequestDto { EspUserInformation = link, First = 10, Rows = 5 }, new DateTime(2031, 3, 1), new DateTime(2031, 3, 20));
+            var firstPage = await service.GetAllWithFilter(default, new EspGetEventByDateRequestDto { EspUserInformation = link, First = 0, Rows = 5 }, new DateTime(2040, 3, 1), new DateTime(2040, 3, 20));
+            var lastPage = await service.GetAllWithFilter(default, new EspGetEventByDateRequestDto { EspUserInformation = link, First = 10, Rows = 5 }, new DateTime(2040, 3, 1), new DateTime(2040, 3, 20));
 
             Assert.Equal(12, firstPage.Count);
             Assert.Equal(new[] { "Holiday", "Standup 1", "Standup 2", "Standup 3", "Standup 4" }, firstPage.Events.Select(x => x.MeetMaster.Name));
             Assert.Equal(new[] { "Standup 10", "Standup 11" }, lastPage.Events.Select(x => x.MeetMaster.Name));
-            Assert.Equal(new DateTime(2031, 3, 1), firstPage.Events[0].MeetMaster.StartDate);
+            Assert.Equal(new DateTime(2040, 3, 1), firstPage.Events[0].MeetMaster.StartDate);
             var standup = firstPage.Events[1];
-            Assert.Equal(new DateTime(2031, 3, 1, 9, 0, 0), standup.MeetMaster.StartDate);
+            Assert.Equal(new DateTime(2040, 3, 1, 9, 0, 0), standup.MeetMaster.StartDate);
             Assert.Equal(Conference, standup.MeetMaster.Guid);
             Assert.Equal(new[] { (veli.Id, "Veli"), (-1L, "Guest") }, standup.MeetParticipants.Select(x => (x.InvitedUserId, x.Name)));
         }
