@@ -88,11 +88,6 @@ namespace ProviderStandIn
             }));
             me.MapDelete("/events/{id}", (HttpRequest request, string id) => SignedIn(request, (user, events) =>
                 Task.FromResult(events.TryRemove(id, out _) ? Results.NoContent() : NotFound())));
-            app.MapFallback((HttpRequest request) =>
-            {
-                Console.Error.WriteLine($"Provider stand-in: nothing answers {request.Method} {request.Host}{request.Path}");
-                return Results.NotFound();
-            });
 
             await app.StartAsync();
             var tunnel = new TcpListener(IPAddress.Loopback, TunnelPort);
