@@ -49,10 +49,11 @@ namespace GalbeLor.EmailServiceProviders.Services
             GetEventsBetweenDatesResponseModel responseModel = new GetEventsBetweenDatesResponseModel();
             CalendarService service = await GetCalendarService(dto.EspUserInformation);
             EventsResource.ListRequest request = service.Events.List("primary");
-            // The first query is cut to whole days, while the count query below uses the exact
-            // times given. Because of this, Count can differ from the number of events listed.
+            // The first query starts at midnight of the start day, while the count query below uses
+            // the exact start given. Because of this, Count can differ from the number of events
+            // listed.
             request.TimeMinDateTimeOffset = startDate.Date;
-            request.TimeMaxDateTimeOffset = endDate.Date;
+            request.TimeMaxDateTimeOffset = endDate;
             request.ShowDeleted = false;
             request.SingleEvents = true;
             // One page is requested with a large MaxResults, and no page token is followed. Google
@@ -89,7 +90,8 @@ namespace GalbeLor.EmailServiceProviders.Services
             }
             catch (Exception)
             {
-                return new GetEventsBetweenDatesResponseModel() { Events = new List<VmCreateMeetAndParticipantsAndSettings>(), Count = 0 };
+                // A failed listing or mapping reaches the caller; it is not shown as an empty calendar.
+                throw;
             }
         }
 
@@ -500,10 +502,13 @@ namespace GalbeLor.EmailServiceProviders.Services
             }
             else
             {
-                model.MeetMaster.StartDate = TimeZoneInfo.ConvertTimeBySystemTimeZoneId(googleEvent.Start.DateTime.Value, googleEvent.Start.TimeZone);
+                // A start without a time zone, or with one this host does not know, keeps the time as
+                // it was read.
+                string zoneId = TimeZoneInfo.TryFindSystemTimeZoneById(googleEvent.Start.TimeZone ?? "", out _) ? googleEvent.Start.TimeZone : TimeZoneInfo.Local.Id;
+                model.MeetMaster.StartDate = TimeZoneInfo.ConvertTimeBySystemTimeZoneId(googleEvent.Start.DateTime.Value, zoneId);
                 // End is converted with Start's time zone, because both ends are expected to share
                 // one zone.
-                model.MeetMaster.EndDate = TimeZoneInfo.ConvertTimeBySystemTimeZoneId(googleEvent.End.DateTime.Value, googleEvent.Start.TimeZone);
+                model.MeetMaster.EndDate = TimeZoneInfo.ConvertTimeBySystemTimeZoneId(googleEvent.End.DateTime.Value, zoneId);
             }
             if (googleEvent.Attendees is null)
             {
@@ -537,9 +542,9 @@ namespace GalbeLor.EmailServiceProviders.Services
                     });
                 }
             }
-            // The linked account's own entry is removed. For an event without attendees, this also
-            // removes the presenter that was just added, so the list ends up empty.
-            model.MeetParticipants.Remove(model.MeetParticipants.Find(p => p.Email == espUserInformation.Email));
+            // The linked account's own attendee entry is removed. The presenter added for an event
+            // without attendees stays.
+            model.MeetParticipants.Remove(model.MeetParticipants.Find(p => p.Email == espUserInformation.Email && p.RoleId == (int)ConferenceRolEnum.Participant));
             return model;
         }
     }

@@ -172,5 +172,24 @@ namespace GalbeLor.EmailServiceProviders.Tests
             Assert.Equal(Conference, standup.MeetMaster.Guid);
             Assert.Equal(new[] { (veli.Id, "Veli"), (-1L, "Guest") }, standup.MeetParticipants.Select(x => (x.InvitedUserId, x.Name)));
         }
+
+        [Fact]
+        public async Task ListsAZonelessEventWithoutAttendeesOnTheEndDayAndReportsAFailedMapping()
+        {
+            var link = await Link();
+            var calendar = new CalendarService(new BaseClientService.Initializer()).Events;
+            await calendar.Insert(new Event { Summary = "Call", Start = new EventDateTime { DateTimeRaw = "2040-05-10T09:00:00+03:00" }, End = new EventDateTime { DateTimeRaw = "2040-05-10T10:00:00+03:00" } }, "primary").ExecuteAsync();
+            var dto = new EspGetEventByDateRequestDto { EspUserInformation = link };
+
+            var listing = await NewService().GetAllWithFilter(default, dto, new DateTime(2040, 5, 1), new DateTime(2040, 5, 10, 18, 0, 0));
+
+            Assert.Equal(1, listing.Count);
+            var call = Assert.Single(listing.Events);
+            Assert.Equal(new DateTimeOffset(2040, 5, 10, 6, 0, 0, TimeSpan.Zero).LocalDateTime, call.MeetMaster.StartDate);
+            Assert.Equal("ali@example.com", Assert.Single(call.MeetParticipants).Email);
+
+            await calendar.Insert(new Event { Summary = "Moved", Location = "https://meet.galbelor.example/conference-center/moved", Start = new EventDateTime { Date = "2040-06-10" }, End = new EventDateTime { Date = "2040-06-11" } }, "primary").ExecuteAsync();
+            await Assert.ThrowsAsync<FormatException>(() => NewService().GetAllWithFilter(default, dto, new DateTime(2040, 6, 1), new DateTime(2040, 6, 30)).AsTask());
+        }
     }
 }
