@@ -151,7 +151,7 @@ namespace GalbeLor.EmailServiceProviders.Services
                         // Data holds the whole serialized refresh result, which later calls
                         // deserialize as OutlookAuthResult.
                         userInformation.Data = JsonSerializer.Serialize(getNewIdTokenResult);
-                        userInformation.ExpireDate = DateTimeOffset.FromUnixTimeSeconds(long.Parse(expirationDate)).DateTime;
+                        userInformation.ExpireDate = tokenHandler.ReadJwtToken(getNewIdTokenResult.IdToken).ValidTo;
                         sqlExec.Add(new TSqlExec
                         {
                             Command = userInformation.TakeUpdateCommand(),
@@ -203,7 +203,7 @@ namespace GalbeLor.EmailServiceProviders.Services
                             userInformation.RefreshToken = reNewRefreshToken.refresh_token;
                             userInformation.WriteToProvider = userInformation.WriteToProvider;
                             userInformation.Data = JsonSerializer.Serialize(getNewIdTokenResult);
-                            userInformation.ExpireDate = DateTimeOffset.FromUnixTimeSeconds(long.Parse(expirationDate)).DateTime;
+                            userInformation.ExpireDate = tokenHandler.ReadJwtToken(getNewIdTokenResult.IdToken).ValidTo;
                             sqlExec.Add(new TSqlExec
                             {
                                 Command = userInformation.TakeUpdateCommand(),
@@ -293,9 +293,10 @@ namespace GalbeLor.EmailServiceProviders.Services
             {
                 var events = await initializeGraphClientResponse.GraphServiceClient.Me.Calendar.CalendarView.GetAsync(requestConfiguration =>
                 {
-                    // The start is cut to midnight of its day, but the end keeps its time of day.
-                    requestConfiguration.QueryParameters.StartDateTime = startDate.Date.ToString();
-                    requestConfiguration.QueryParameters.EndDateTime = endDate.ToString();
+                    // The start is cut to midnight of its day, but the end keeps its time of day. Both
+                    // are sent in ISO 8601, whatever the host's culture.
+                    requestConfiguration.QueryParameters.StartDateTime = startDate.Date.ToString("s");
+                    requestConfiguration.QueryParameters.EndDateTime = endDate.ToString("s");
                     requestConfiguration.QueryParameters.Top = 1000000;
                 });
                 // Count is taken before paging, so it reflects every event in range, not just the
@@ -438,7 +439,7 @@ namespace GalbeLor.EmailServiceProviders.Services
                                             InvitedUserId = ssoUser == null ? -1 : ssoUser.Id,
                                             Email = participant.EmailAddress.Address,
                                             RoleId = (int)MeetParticipantTypes.Member,
-                                            Name = ssoUser == null ? participant.EmailAddress.Name : ssoUser.Name + ssoUser.SurName
+                                            Name = ssoUser == null ? participant.EmailAddress.Name : ssoUser.Name + " " + ssoUser.SurName
                                         });
 
                         }
@@ -475,7 +476,8 @@ namespace GalbeLor.EmailServiceProviders.Services
             var outlookAuth = JsonSerializer.Deserialize<OutlookAuthResult>(espUserInformation.Data);
             var initializeGraphClientResponse = await InitializeGraphClient(outlookAuth, espUserInformation, tokenInfo);
 
-            return await initializeGraphClientResponse.GraphServiceClient?.Me.Events[meetMaster.IntegratedItemId].GetAsync()!;
+            // Without a client (the account must sign in again) there is no event to read.
+            return initializeGraphClientResponse.GraphServiceClient is null ? null : await initializeGraphClientResponse.GraphServiceClient.Me.Events[meetMaster.IntegratedItemId].GetAsync();
 
 
         }
@@ -536,12 +538,12 @@ namespace GalbeLor.EmailServiceProviders.Services
                 },
                 Start = new DateTimeTimeZone
                 {
-                    DateTime = meetMaster.StartDate.AddHours(usersTimeZoneOffset.TotalHours).ToString(),
+                    DateTime = meetMaster.StartDate.AddHours(usersTimeZoneOffset.TotalHours).ToString("s"),
                     TimeZone = timeZoneToSet.Id
                 },
                 End = new DateTimeTimeZone
                 {
-                    DateTime = meetMaster.EndDate.Value.AddHours(usersTimeZoneOffset.TotalHours).ToString(),
+                    DateTime = meetMaster.EndDate.Value.AddHours(usersTimeZoneOffset.TotalHours).ToString("s"),
                     TimeZone = timeZoneToSet.Id
                 },
                 Location = new Location
@@ -634,12 +636,12 @@ namespace GalbeLor.EmailServiceProviders.Services
                 },
                 Start = new DateTimeTimeZone
                 {
-                    DateTime = meetMaster.StartDate.AddHours(usersTimeZoneOffset.TotalHours).ToString(),
+                    DateTime = meetMaster.StartDate.AddHours(usersTimeZoneOffset.TotalHours).ToString("s"),
                     TimeZone = timeZoneToSet.Id
                 },
                 End = new DateTimeTimeZone
                 {
-                    DateTime = meetMaster.EndDate.Value.AddHours(usersTimeZoneOffset.TotalHours).ToString(),
+                    DateTime = meetMaster.EndDate.Value.AddHours(usersTimeZoneOffset.TotalHours).ToString("s"),
                     TimeZone = timeZoneToSet.Id
                 },
                 IsAllDay = (meetMaster.EndDate - meetMaster.StartDate) >= TimeSpan.FromHours(24),

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IdentityModel.Tokens.Jwt;
 using System.Text.Json;
 using Alpata.Model.General;
@@ -25,6 +26,8 @@ namespace GalbeLor.EmailServiceProviders.Tests
 
         public OutlookIntegrationServiceTests()
         {
+            // The services must send the same times to Graph whatever the host's culture.
+            CultureInfo.CurrentCulture = new CultureInfo("tr-TR");
             _db.Insert(new EspMasterParam { ProviderType = 2, ParamKey = 1, ClientId = "outlook-client", ClientSecret = "outlook-secret", Scope = "\"User.Read Calendars.ReadWrite\"" });
             _zone = _db.Insert(new GeneralTimeZone { TzCode = "Europe/Istanbul", Offset = "+03:00", Description = "(UTC+03:00) Istanbul" });
             _user = _db.Insert(new SSOKullanici { UserName = "ayse@example.com", Name = "Ayse", TimeZone = "Europe/Istanbul" });
@@ -165,6 +168,7 @@ namespace GalbeLor.EmailServiceProviders.Tests
 
             Assert.Equal(meeting.IntegratedItemId, read.Id);
             Assert.Equal($"https://meet.galbelor.example/conference-center/{Conference}", read.Location!.DisplayName);
+            Assert.Null(await NewService().GetEvent(meeting, await Link(refreshToken: "revoked"), _token));
         }
 
         [Fact]
@@ -192,7 +196,7 @@ namespace GalbeLor.EmailServiceProviders.Tests
             Assert.Equal("Standup 2", standup.MeetMaster.Name);
             Assert.Equal(new DateTime(2031, 4, 2, 9, 0, 0), standup.MeetMaster.StartDate);
             Assert.Equal(new DateTime(2031, 4, 2, 10, 0, 0), standup.MeetMaster.EndDate);
-            Assert.Equal(new[] { (veli.Id, "VeliKaya"), (-1L, "Guest") }, standup.MeetParticipants.Select(x => (x.InvitedUserId, x.Name)));
+            Assert.Equal(new[] { (veli.Id, "Veli Kaya"), (-1L, "Guest") }, standup.MeetParticipants.Select(x => (x.InvitedUserId, x.Name)));
         }
     }
 }
