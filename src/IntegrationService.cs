@@ -38,7 +38,6 @@ namespace GalbeLor.EmailServiceProviders.Services
             {
                 // Flips the current value, so calling twice restores the original state.
                 usersActiveIntegration.WriteToProvider = !usersActiveIntegration.WriteToProvider;
-                var ss = DatabaseCommandHelper.TakeUpdateCommand(usersActiveIntegration);
                 sqlExec.Add(new TSqlExec()
                 {
                     Command = DatabaseCommandHelper.TakeUpdateCommand(usersActiveIntegration),
@@ -54,15 +53,14 @@ namespace GalbeLor.EmailServiceProviders.Services
 
         public async Task<IEnumerable<EspUserInformation>> GetAllIntegrationsByUserId(long userId)
         {
-            var response = await _galbelorDbContext
+            return await _galbelorDbContext
                 .QueryAsync<EspUserInformation>
                 ($"SELECT * FROM TblEspUserInformation WHERE Silindi=0 AND UserId={userId}");
-            return response;
         }
 
         public async Task<EspUserInformation> GetUserIntegrationsByIsletme(TokenInfo tokenInfo)
         {
-            var response = await _galbelorDbContext
+            return await _galbelorDbContext
                .FirstAsync<EspUserInformation>(new
                {
                    IsletmeId = tokenInfo.IsletmeKodu,
@@ -70,7 +68,6 @@ namespace GalbeLor.EmailServiceProviders.Services
                    Silindi = 0,
                    Aktif = 1
                });
-            return response;
         }
 
         /// <summary>
