@@ -69,7 +69,7 @@ namespace GalbeLor.EmailServiceProviders.Services
                 // paged by that day.
                 if (dto.Rows > 0 && events.Items.Count > 10)
                 {
-                    events.Items = events.Items.Where(x => (x.Start.DateTime ?? DateTime.ParseExact(x.Start.Date, "yyyy-MM-dd", CultureInfo.InvariantCulture)).Date >= DateTime.Now.Date).Skip((int)dto.First).Take((int)dto.Rows).ToList();
+                    events.Items = events.Items.Where(x => (x.Start.DateTime ?? DateTime.ParseExact(x.Start.Date, "yyyy-MM-dd", CultureInfo.InvariantCulture)).Date >= DateTime.Now.Date).Skip(dto.First).Take(dto.Rows).ToList();
                 }
                 List<VmCreateMeetAndParticipantsAndSettings> meetMasterEvents = new List<VmCreateMeetAndParticipantsAndSettings>();
                 foreach (var item in events.Items)
@@ -99,8 +99,7 @@ namespace GalbeLor.EmailServiceProviders.Services
         {
             CalendarService service = await GetCalendarService(espUser);
             EventsResource.ListRequest request = service.Events.List("primary");
-            var events = await request.ExecuteAsync();
-            return events;
+            return await request.ExecuteAsync();
         }
 
         public async ValueTask<Google.Apis.Calendar.v3.Data.Event> GetById(string eventId, EspUserInformation espUserInformation, CancellationToken cancellationToken)
@@ -114,8 +113,7 @@ namespace GalbeLor.EmailServiceProviders.Services
             });
 
             EventsResource.GetRequest request = services.Events.Get("primary", eventId);
-            Google.Apis.Calendar.v3.Data.Event response = await request.ExecuteAsync(cancellationToken);
-            return response;
+            return await request.ExecuteAsync(cancellationToken);
         }
 
         public async ValueTask<CalendarService> GetCalendarService(EspUserInformation user)
@@ -127,12 +125,11 @@ namespace GalbeLor.EmailServiceProviders.Services
                 var gmailConfigs = await _galbelorDbContext.FirstAsync<EspMasterParam>(new { GmailParamId = (int)GmailParamIdEnum.MainClientParamId, ParamTypeId = 2, IsDeleted = 0 });
                 user.AccessToken = await GetUserAccessToken(user, gmailConfigs);
             }
-            var service = new CalendarService(new BaseClientService.Initializer
+            return new CalendarService(new BaseClientService.Initializer
             {
                 HttpClientInitializer = GoogleCredential.FromAccessToken(user.AccessToken),
                 GZipEnabled = true,
             });
-            return service;
         }
 
         public async ValueTask<string> GetUserAccessToken(EspUserInformation userInformation, EspMasterParam espMasterParam)
@@ -258,7 +255,7 @@ namespace GalbeLor.EmailServiceProviders.Services
             EventsResource.InsertRequest eventRequest = services.Events.Insert(calendarEvent, "primary");
             eventRequest.SendUpdates = EventsResource.InsertRequest.SendUpdatesEnum.All;
             eventRequest.SendNotifications = true;
-            Google.Apis.Calendar.v3.Data.Event requestCreate = await eventRequest.ExecuteAsync(cancellationToken);
+            Google.Apis.Calendar.v3.Data.Event response = await eventRequest.ExecuteAsync(cancellationToken);
 
             List<TSqlExec> sqlExec = new List<TSqlExec>();
             // The meeting row takes the startDate and endDate passed in, not the shifted times
@@ -267,7 +264,7 @@ namespace GalbeLor.EmailServiceProviders.Services
             meetMaster.EndDate = endDate;
             meetMaster.IntegratedProviderType = (int)IntegratedProviderEnumType.Google;
             meetMaster.IntegratedEmail = espUserInformation.Email;
-            meetMaster.IntegratedItemId = requestCreate.Id;
+            meetMaster.IntegratedItemId = response.Id;
             meetMaster.SyncedStatus = (int)SyncStatus.SyncedBothWay;
             // The row is saved only after Google returns the new event id, so IntegratedItemId
             // always refers to an event that exists. If the insert throws, nothing is written.
@@ -322,7 +319,7 @@ namespace GalbeLor.EmailServiceProviders.Services
                 EventsResource.PatchRequest eventRequest = services.Events.Patch(updateEvent, "primary", meetMaster.IntegratedItemId);
                 eventRequest.SendNotifications = true;
                 eventRequest.SendUpdates = EventsResource.PatchRequest.SendUpdatesEnum.All;
-                Google.Apis.Calendar.v3.Data.Event request = await eventRequest.ExecuteAsync(cancellationToken);
+                await eventRequest.ExecuteAsync(cancellationToken);
             }
 
             return true;
@@ -384,10 +381,10 @@ namespace GalbeLor.EmailServiceProviders.Services
             EventsResource.PatchRequest eventRequest = services.Events.Patch(updateEvent, "primary", meetMaster.IntegratedItemId);
             eventRequest.SendNotifications = true;
             eventRequest.SendUpdates = EventsResource.PatchRequest.SendUpdatesEnum.All;
-            Google.Apis.Calendar.v3.Data.Event request = await eventRequest.ExecuteAsync(cancellationToken);
+            Google.Apis.Calendar.v3.Data.Event response = await eventRequest.ExecuteAsync(cancellationToken);
 
             meetMaster.IntegratedEmail = espUserInformation.Email;
-            meetMaster.IntegratedItemId = request.Id;
+            meetMaster.IntegratedItemId = response.Id;
             meetMaster.SetTokenForUpdate(tokenInfo);
             List<TSqlExec> sqlExec = new List<TSqlExec>();
             sqlExec.Add(new TSqlExec
@@ -411,7 +408,7 @@ namespace GalbeLor.EmailServiceProviders.Services
             });
 
             EventsResource.DeleteRequest request = services.Events.Delete("primary", eventId);
-            string response = await request.ExecuteAsync(cancellationToken);
+            await request.ExecuteAsync(cancellationToken);
             return true;
         }
 
@@ -432,7 +429,7 @@ namespace GalbeLor.EmailServiceProviders.Services
                 // goes out. No notifications are requested here.
                 updateEvent.Attendees.Remove(updateEvent.Attendees.FirstOrDefault(x => x.Email == meetParticipant.Email));
                 EventsResource.PatchRequest eventRequest = services.Events.Patch(updateEvent, "primary", meetMaster.IntegratedItemId);
-                Google.Apis.Calendar.v3.Data.Event request = await eventRequest.ExecuteAsync(cancellationToken);
+                await eventRequest.ExecuteAsync(cancellationToken);
             }
             return true;
         }
@@ -527,12 +524,12 @@ namespace GalbeLor.EmailServiceProviders.Services
                 // is then matched case-insensitively in memory.
                 string sql = "SELECT * FROM TblSSOKullanici WITH(NOLOCK) WHERE Silindi = 0 AND UserName IN @UserNames";
                 var userNames = googleEvent.Attendees.Where(x => x.Email is not null).Select(x => x.Email).Distinct().ToList();
-                IEnumerable<SSOKullanici> ssoUseparticipantSSOInfors = await _galbelorDbContext.QueryAsync<SSOKullanici>(sql, new { UserNames = userNames });
+                IEnumerable<SSOKullanici> ssoUsers = await _galbelorDbContext.QueryAsync<SSOKullanici>(sql, new { UserNames = userNames });
                 foreach (var participant in googleEvent.Attendees)
                 {
                     // An attendee with no email is matched by DisplayName. That line throws if
                     // DisplayName is also null.
-                    var ssoUser = ssoUseparticipantSSOInfors.FirstOrDefault(x => x.UserName.ToLower() == (participant.Email is null ? participant.DisplayName.ToLower() : participant.Email.ToLower()));
+                    var ssoUser = ssoUsers.FirstOrDefault(x => x.UserName.ToLower() == (participant.Email is null ? participant.DisplayName.ToLower() : participant.Email.ToLower()));
                     model.MeetParticipants.Add(new MeetParticipant
                     {
                         InvitedUserId = ssoUser is null ? -1 : ssoUser.Id,
