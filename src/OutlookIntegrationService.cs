@@ -307,23 +307,23 @@ namespace GalbeLor.EmailServiceProviders.Services
                 {
                     // Paging applies only when Rows is positive. For example, First 20 and Rows 10
                     // keep events 21 to 30 in start order.
-                    events.Value = events.Value.OrderBy(x => x.Start.DateTime).Skip((int)dto.First).Take((int)dto.Rows).ToList();
+                    events.Value = events.Value.OrderBy(x => x.Start.DateTime).Skip(dto.First).Take(dto.Rows).ToList();
                 }
                 var meetMasterEvents = new List<VmCreateMeetAndParticipantsAndSettings>();
                 var getTimeZoneQuery = new StringBuilder();
-                foreach (var meetings in events.Value)
+                foreach (var meeting in events.Value)
                 {
                     // Custom Outlook zones have no system id, so they are treated as
                     // Europe/Istanbul. The same rule is applied again in the loop below and must
                     // stay the same in both places.
-                    var originalStartTimeZone = meetings.OriginalStartTimeZone == "tzone://Microsoft/Custom" ? "Europe/Istanbul" : meetings.OriginalStartTimeZone; ;
-                    var isFirst = events.Value.FirstOrDefault();
+                    var originalStartTimeZone = meeting.OriginalStartTimeZone == "tzone://Microsoft/Custom" ? "Europe/Istanbul" : meeting.OriginalStartTimeZone;
+                    var firstEvent = events.Value.FirstOrDefault();
                     var timeZone = TimeZoneInfo.FindSystemTimeZoneById(originalStartTimeZone);
                     var offset = timeZone.GetUtcOffset(DateTime.UtcNow);
                     var timeZoneStandartName = timeZone?.StandardName.Replace("GMT", "");
                     // The first event opens the IN list and later events add to it. For example,
                     // two events give " IN ('+03:00','+01:00'".
-                    if (isFirst.Id == meetings.Id)
+                    if (firstEvent.Id == meeting.Id)
                     {
                         // Single quotes are doubled because the names are put straight into the
                         // SQL text.
@@ -337,7 +337,7 @@ namespace GalbeLor.EmailServiceProviders.Services
                 }
 
 
-                var timezones = new List<GeneralTimeZone>() as IEnumerable<GeneralTimeZone>;
+                IEnumerable<GeneralTimeZone> timezones = new List<GeneralTimeZone>();
                 // The list is closed and queried only when events exist. With no events, timezones
                 // stays empty and the query text is never sent.
                 if (events.Value.Any())
@@ -693,7 +693,7 @@ namespace GalbeLor.EmailServiceProviders.Services
         public async ValueTask<bool> AddParticipants(MeetMaster meetMaster, List<MeetParticipant> meetParticipants, EspUserInformation espUserInformation, TokenInfo tokenInfo)
         {
             var outlookAuth = JsonSerializer.Deserialize<OutlookAuthResult>(espUserInformation.Data);
-            var isGraphClient = await InitializeGraphClient(outlookAuth, espUserInformation, tokenInfo);
+            var initializeGraphClientResponse = await InitializeGraphClient(outlookAuth, espUserInformation, tokenInfo);
             // The current event is read so that new attendees are added to the existing list, not
             // sent in place of it.
             var updateEvent = await GetEvent(meetMaster, espUserInformation, tokenInfo);
@@ -712,7 +712,7 @@ namespace GalbeLor.EmailServiceProviders.Services
                         }
                     });
                 }
-                var response = await isGraphClient.GraphServiceClient?.Me.Events[meetMaster.IntegratedItemId].PatchAsync(updateEvent)!;
+                await initializeGraphClientResponse.GraphServiceClient?.Me.Events[meetMaster.IntegratedItemId].PatchAsync(updateEvent)!;
             }
             return true;
         }
@@ -734,7 +734,7 @@ namespace GalbeLor.EmailServiceProviders.Services
                 // Only the first attendee whose address matches exactly, including case, is
                 // removed. With no match the list stays the same but is still sent.
                 updateEvent.Attendees.Remove(updateEvent.Attendees.FirstOrDefault(x => x.EmailAddress.Address == meetParticipant.Email));
-                var response = await initializeGraphClientResponse.GraphServiceClient?.Me.Events[meetMaster.IntegratedItemId].PatchAsync(updateEvent)!;
+                await initializeGraphClientResponse.GraphServiceClient?.Me.Events[meetMaster.IntegratedItemId].PatchAsync(updateEvent)!;
 
             }
             return true;
